@@ -139,10 +139,10 @@ namespace VBAEngine.Interop
 
             if(null != var && (int)Constants.VT_DISPATCH == var->vt)
             {
-                UInt32 objId;
+                IDispatch* objId;
 
-                objId = var->uintVal;
-                if(0 != objId)
+                objId = var->pdispVal;
+                if(null != objId)
                 {
                     comAdapter = VBAComObject.CreateCache(objId);
                     fromCache = true;
@@ -290,8 +290,8 @@ namespace VBAEngine.Interop
 
         unsafe static private void ConvertDecimalToVARIANT(tagVARIANT* result, ref Variant vbaVariant)
         {
-            IntPtr mp = new IntPtr(result);
-            Marshal.GetNativeVariantForObject<decimal>(vbaVariant.DecimalValue(), mp);
+            int[] mp = decimal.GetBits(vbaVariant.DecimalValue());
+            ((int*)result)[0] = mp[3]; ((int*)result)[1] = mp[2]; ((int*)result)[2] = mp[0]; ((int*)result)[3] = mp[1]; result->vt = (short)Constants.VT_DECIMAL;
         }
 
         unsafe static private void ConvertDateToVARIANT(tagVARIANT* result, ref Variant vbaVariant)
@@ -316,7 +316,7 @@ namespace VBAEngine.Interop
             {
                 IntPtr mp = Marshal.StringToBSTR(str);
                 result->vt = (short)Constants.VT_BSTR;
-                result->bstrVal = (int)mp.ToPointer();
+                result->bstrVal = (nint)mp.ToPointer();
             }
         }
 
@@ -373,7 +373,7 @@ namespace VBAEngine.Interop
 
             if(false == va.HasArrayObject())
             {
-                result->vt = (ushort)((ushort)varValueType | 0x2000u);
+                result->vt = (short)((ushort)varValueType | 0x2000u);
                 result->safeArrayPointer = (int)0;
             }
             else
@@ -397,8 +397,8 @@ namespace VBAEngine.Interop
                     indices = new int[rank];
                     ConvertToSafeArray(safeArray, va, rank, 0, indices);
 
-                    result->vt = (ushort)((ushort)varValueType | 0x2000u);
-                    result->safeArrayPointer = (int)safeArray;
+                    result->vt = (short)((ushort)varValueType | 0x2000u);
+                    result->safeArrayPointer = (nint)safeArray;
                 }
                 finally {
                     Module1.free(bounds);
@@ -416,7 +416,7 @@ namespace VBAEngine.Interop
             memOffset = 0;
             if(errcode > 0)
                 memOffset = errcode - ErrorCodeBase;
-            result->vt = (ushort)Constants.VT_ERROR;
+            result->vt = (short)Constants.VT_ERROR;
             result->scode = (int)memOffset;
         }
 
@@ -497,7 +497,7 @@ namespace VBAEngine.Interop
             case VariantTypeCode.VarTypeCode_String:
             case VariantTypeCode.VarTypeCode_FixedLengthString:
             case VariantTypeCode.VarTypeCode_Object:
-                return (void*)*(int*)&(((tagVARIANT*)elemData)->bstrVal);
+                return (void*)*(nint*)&(((tagVARIANT*)elemData)->bstrVal);
 
             default:
                 return (void*)elemData;

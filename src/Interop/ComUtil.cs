@@ -16,7 +16,7 @@ namespace VBAEngine.Interop
     {
         unsafe static private Dictionary<string, int> g_guidStringMap;
         unsafe static private List<string> g_guidStringList;
-        unsafe static private GuidTable* g_guidList;
+        unsafe static private Unsafe.GuidTable* g_guidList;
         unsafe static private Dictionary<int, string> g_comStringMap;
         static bool g_usedComCache;
 

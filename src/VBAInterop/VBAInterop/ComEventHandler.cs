@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using Interop.JsForms;
+using VBAEngine.Interop.Unsafe;
 using VBARuntime.Model;
 using VBARuntime.Util;
 

@@ -2,6 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
+using VBAEngine.Interop.Unsafe;
 using VBARuntime.Model;
 using VBARuntime.Util;
 

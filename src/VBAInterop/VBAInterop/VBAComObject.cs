@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Text;
+using VBAEngine.Interop.Unsafe;
 using VBARuntime.Model;
 using VBARuntime.Util;
 
@@ -363,7 +364,7 @@ namespace VBAEngine.Interop
         }
 
         [DebuggerDisplay("{Debugger_Member_Value}", Name = "{Debugger_Member_Name}", Type = "{Debugger_Member_Type}")]
-        public class Member : IComparable<Member>, IDisposable
+        public partial class Member : IComparable<Member>, IDisposable
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             private VBAComObject comObject;

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using VBAEngine.Interop.Unsafe;
 using VBARuntime.Util;
 #pragma warning disable CS1591
 

@@ -1,0 +1,228 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using msclr.interop;
+using VBARuntime.Model;
+using VBARuntime.Runtime;
+using VBARuntime.Util;
+using Windows;
+using ComTypes = System.Runtime.InteropServices.ComTypes;
+
+namespace VBAEngine.Interop.Unsafe
+{
+    internal static unsafe partial class Module1
+    {
+        internal const int S_OK = 0, E_NOTIMPL = unchecked((int)0x80004001), E_NOINTERFACE = unchecked((int)0x80004002),
+            E_ABORT = unchecked((int)0x80004004), DISP_E_MEMBERNOTFOUND = unchecked((int)0x80020003),
+            DISP_E_UNKNOWNNAME = unchecked((int)0x80020006), DISP_E_EXCEPTION = unchecked((int)0x80020009),
+            DISPID_VALUE = 0, DISPID_PROPERTYPUT = -3, DISPID_NEWENUM = -4, MEMBERID_NIL = -1;
+
+        internal static readonly GuidTable* g_guids = CreateGuidTable();
+        private static readonly Dictionary<IntPtr, ScopedDispatch> g_wrappers = new Dictionary<IntPtr, ScopedDispatch>();
+        private static readonly Dictionary<object, IntPtr> g_userFormMap = new Dictionary<object, IntPtr>();
+        private static readonly Stack<IntPtr> g_dArrays = new Stack<IntPtr>();
+
+        private static GuidTable* CreateGuidTable()
+        {
+            GuidTable* table = (GuidTable*)malloc((uint)sizeof(GuidTable));
+            table->IID_NULL = Guid.Empty;
+            table->IID_IUnknown = new Guid("00000000-0000-0000-C000-000000000046");
+            table->IID_IDispatch = new Guid("00020400-0000-0000-C000-000000000046");
+            table->IID_ITypeInfo = new Guid("00020401-0000-0000-C000-000000000046");
+            table->IID_IEnumVARIANT = new Guid("00020404-0000-0000-C000-000000000046");
+            return table;
+        }
+
+        internal static void* @new(uint size) { return (void*)Marshal.AllocHGlobal((IntPtr)size); }
+        internal static void delete(void* p, uint size) { free(p); }
+        internal static void* malloc(uint size) { return (void*)Marshal.AllocHGlobal((IntPtr)size); }
+        internal static void free(void* p) { Marshal.FreeHGlobal((IntPtr)p); }
+        internal static void DeleteArray(void* p) { free(p); }
+
+        internal static int CoInitialize(nint reserved) { return Ole32.CoInitialize((void*)reserved); }
+        internal static void CoUninitialize() { Ole32.CoUninitialize(); }
+
+        internal static void Release(void* p)
+        {
+            if (null != p)
+                Marshal.Release((IntPtr)p);
+        }
+
+        internal static void* QueryInterface(void* p, Guid* iid)
+        {
+            IntPtr result;
+            return 0 <= Marshal.QueryInterface((IntPtr)p, ref *iid, out result) ? (void*)result : null;
+        }
+
+        // DotNetDispatch, ErrObjectDispatch, RuntimeModuleDispatch and the event advisers: one reflection dispatcher.
+        internal static DotNetDispatch* mk(DotNetDispatch* memory, object obj) { return (DotNetDispatch*)new Dispatcher(memory, obj, null).self; }
+        internal static ErrObjectDispatch* my(ErrObjectDispatch* memory, ErrObject errObj) { return (ErrObjectDispatch*)new Dispatcher(memory, errObj, null).self; }
+        internal static RuntimeModuleDispatch* nx(RuntimeModuleDispatch* memory, RuntimeModuleBase module, string prefix = null) { return (RuntimeModuleDispatch*)new Dispatcher(memory, module, prefix).self; }
+        internal static void ob(RuntimeModuleDispatch* dispatch) { ((NativeObject*)dispatch)->enabled = 0; }
+        internal static void nb(ErrObjectDispatch* dispatch) { ((NativeObject*)dispatch)->enabled = 0; }
+
+        internal static RuntimeModuleBase GetRuntimeModuleOfDispatch(IDispatch* p)
+        {
+            return (ComCallable.Of(p) as Dispatcher)?.target as RuntimeModuleBase;
+        }
+
+        internal static object CreateUserFormEventAdviser(RuntimeModuleBase module, string prefix, object form, UserFormEventAdviser** adviser)
+        {
+            IntPtr old;
+            *adviser = (UserFormEventAdviser*)nx((RuntimeModuleDispatch*)@new((uint)sizeof(NativeObject)), module, prefix);
+            Marshal.AddRef((IntPtr)(*adviser));
+            if (g_userFormMap.TryGetValue(form, out old))
+                Release((void*)old);
+            g_userFormMap[form] = (IntPtr)(*adviser);
+            return Marshal.GetObjectForIUnknown((IntPtr)(*adviser));
+        }
+
+        internal static void CleanUserFormMap()
+        {
+            foreach (IntPtr adviser in g_userFormMap.Values)
+                Release((void*)adviser);
+            g_userFormMap.Clear();
+        }
+
+        // ScopedIDispatchImpl / ScopedIUnknownImpl: the wrapper a VBA object is handed to COM as.
+        internal static ScopedIDispatchImpl* qt() { return (ScopedIDispatchImpl*)new ScopedDispatch().self; }
+        internal static VBAComObjectInfo ra(ScopedIDispatchImpl* impl) { return ((ScopedDispatch)ComCallable.Of(impl)).info; }
+        internal static void rc(ScopedIDispatchImpl* impl, VBAComObject obj) { ((ScopedDispatch)ComCallable.Of(impl)).SetInner(obj.GetIDispatch()); }
+        internal static ScopedIUnknownImpl* qb() { return (ScopedIUnknownImpl*)qt(); }
+        internal static VBAComObjectInfo qi(ScopedIUnknownImpl* impl) { return ra((ScopedIDispatchImpl*)impl); }
+        internal static void qk(ScopedIUnknownImpl* impl, VBAComObject obj) { rc((ScopedIDispatchImpl*)impl, obj); }
+        internal static ScopedITypeInfo* rf(ScopedIDispatchImpl* impl) { return ((ScopedDispatch)ComCallable.Of(impl)).GetScopedITypeInfo(); }
+
+        internal static IVBAComObject FindIDispatchWrapper(IDispatch* p)
+        {
+            ScopedDispatch wrapper;
+            return g_wrappers.TryGetValue((IntPtr)p, out wrapper) ? wrapper.info.GetIVBAComObject() : null;
+        }
+
+        internal static void RegistIDispatchWrapper(ScopedDispatch wrapper, bool regist)
+        {
+            if (regist)
+                g_wrappers[(IntPtr)wrapper.self] = wrapper;
+            else
+                g_wrappers.Remove((IntPtr)wrapper.self);
+        }
+
+        internal static void RemoveAllIDispatchWrapper() { g_wrappers.Clear(); }
+
+        // ScopedITypeInfo
+        internal static ScopedITypeInfo* rq()
+        {
+            ScopedITypeInfo* s = (ScopedITypeInfo*)@new((uint)sizeof(ScopedITypeInfo));
+            s->typeInfo = null;
+            return s;
+        }
+
+        internal static void ry(ScopedITypeInfo* s, ITypeInfo* typeInfo)
+        {
+            s->typeInfo = typeInfo;
+            if (null != typeInfo)
+                Marshal.AddRef((IntPtr)typeInfo);
+        }
+
+        internal static void rz(ScopedITypeInfo* s, ComTypes.ITypeInfo typeInfo)
+        {
+            s->typeInfo = null == typeInfo ? null : (ITypeInfo*)Marshal.GetComInterfaceForObject(typeInfo, typeof(ComTypes.ITypeInfo));
+        }
+
+        internal static ITypeInfo* rw(ScopedITypeInfo* s) { return s->typeInfo; }
+        internal static bool se(ScopedITypeInfo* s, ref string name, int memid) { return GetDefaultMemberName(s->typeInfo, ref name, memid); }
+        internal static bool si(ScopedITypeInfo* s, CustomFuncDesc result, int memid) { return FindFuncDesc(s->typeInfo, result, memid); }
+
+        internal static bool sj(ScopedITypeInfo* s, CustomFuncDesc result, string name)
+        {
+            int memid;
+            fixed (char* p = name)
+            {
+                char* names = p;
+                if (null == s->typeInfo || s->typeInfo->GetIDsOfNames(&names, 1, &memid) < 0)
+                    return false;
+            }
+            return FindFuncDesc(s->typeInfo, result, memid);
+        }
+
+        internal static bool sc(ScopedITypeInfo* s) { return null != s->typeInfo && 0 != (GetTypeAttr(s->typeInfo).wTypeFlags & ComTypes.TYPEFLAGS.TYPEFLAG_FDUAL); }
+        internal static bool sd(ScopedITypeInfo* s) { return null != s->typeInfo && 0 < GetTypeAttr(s->typeInfo).cVars; }
+        internal static void ru(ScopedITypeInfo* s) { s->typeInfo = null; }
+
+        internal static void rt(ScopedITypeInfo* s)
+        {
+            Release(s->typeInfo);
+            s->typeInfo = null;
+        }
+
+        internal static void rr(ScopedITypeInfo* s)
+        {
+            rt(s);
+            delete(s, (uint)sizeof(ScopedITypeInfo));
+        }
+
+        internal static ComTypes.TYPEATTR GetTypeAttr(ITypeInfo* typeInfo)
+        {
+            ComTypes.TYPEATTR* attr;
+            typeInfo->GetTypeAttr(&attr);
+            ComTypes.TYPEATTR result = *attr;
+            typeInfo->ReleaseTypeAttr(attr);
+            return result;
+        }
+
+        internal static bool GetDefaultMemberName(ITypeInfo* typeInfo, ref string name, int memid)
+        {
+            nint bstr;
+            if (null == typeInfo || typeInfo->GetDocumentation(memid, &bstr, null, null, null) < 0)
+                return false;
+            name = Marshal.PtrToStringBSTR((IntPtr)bstr);
+            Marshal.FreeBSTR((IntPtr)bstr);
+            return true;
+        }
+
+        internal static void GetTypeInfoResult(ITypeInfo* typeInfo, ITypeInfoResult result)
+        {
+            string name = null;
+            if (GetDefaultMemberName(typeInfo, ref name, MEMBERID_NIL))
+            {
+                result.SetTypeName(name);
+                result.guid = GetTypeAttr(typeInfo).guid;
+                result.bGuid = true;
+            }
+        }
+
+        internal static bool FillFuncDesc(ITypeInfo* typeInfo, uint index, CustomFuncDesc result)
+        {
+            ComTypes.FUNCDESC* desc;
+            if (typeInfo->GetFuncDesc(index, &desc) < 0)
+                return false;
+            result.MemberId = desc->memid;
+            result.InvokeKind = (int)desc->invkind;
+            result.ParamTypes = new ushort[desc->cParams];
+            for (int i = 0; i < desc->cParams; i++)
+                result.ParamTypes[i] = (ushort)((ComTypes.ELEMDESC*)desc->lprgelemdescParam)[i].tdesc.vt;
+            result.OptionalParamCount = desc->cParamsOpt;
+            result.ReturnType = (ushort)desc->elemdescFunc.tdesc.vt;
+            typeInfo->ReleaseFuncDesc(desc);
+            return GetDefaultMemberName(typeInfo, ref result.Name, result.MemberId);
+        }
+
+        internal static bool FindFuncDesc(ITypeInfo* typeInfo, CustomFuncDesc result, int memid)
+        {
+            if (null == typeInfo)
+                return false;
+            for (uint i = 0; i < GetTypeAttr(typeInfo).cFuncs; i++)
+            {
+                if (FillFuncDesc(typeInfo, i, result) && result.MemberId == memid)
+                    return true;
+            }
+            return false;
+        }
+
+        internal static ITypeInfo* GetTypeInfoOfDispatch(IDispatch* dispatch)
+        {
+            ITypeInfo* typeInfo = null;
+            return dispatch->GetTypeInfo(0, 0, &typeInfo) < 0 ? null : typeInfo;
+        }
+    }
+}
