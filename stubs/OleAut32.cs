@@ -137,14 +137,17 @@ namespace Windows
 
         static void ClearElement(ushort vt, byte* p)
         {
+            IntPtr value = *(IntPtr*)p;
             if (vt == VT_VARIANT)
                 VariantClear(p);
-            else if (vt == VT_BSTR && *(IntPtr*)p != IntPtr.Zero)
-                Marshal.FreeBSTR(*(IntPtr*)p);
-            else if ((vt == VT_DISPATCH || vt == VT_UNKNOWN) && *(IntPtr*)p != IntPtr.Zero)
-                Marshal.Release(*(IntPtr*)p);
-            if (vt != VT_VARIANT)
+            else if (vt == VT_BSTR || vt == VT_DISPATCH || vt == VT_UNKNOWN)
+            {
                 *(IntPtr*)p = IntPtr.Zero;
+                if (value != IntPtr.Zero && vt == VT_BSTR)
+                    Marshal.FreeBSTR(value);
+                else if (value != IntPtr.Zero)
+                    Marshal.Release(value);
+            }
         }
 
         public static int SafeArrayPutElement(void* psa, int* rgIndices, void* pv)

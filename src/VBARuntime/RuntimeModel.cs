@@ -167,7 +167,7 @@ namespace VBARuntime.Util
     {
         public static bool IsComAvailable(Type type)
         {
-            return System.Runtime.InteropServices.Marshal.IsTypeVisibleFromCom(type);
+            return (type.IsPublic || type.IsNestedPublic) && (Attribute.GetCustomAttribute(type, typeof(System.Runtime.InteropServices.ComVisibleAttribute)) as System.Runtime.InteropServices.ComVisibleAttribute)?.Value != false;
         }
     }
 }

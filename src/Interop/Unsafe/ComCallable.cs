@@ -35,7 +35,7 @@ namespace VBAEngine.Interop.Unsafe
 
         internal readonly NativeObject* self;
         private readonly Guid iid;
-        private int refCount;
+        private int refCount = 1;
 
         protected ComCallable(void* memory, void** vtbl, Guid iid)
         {
@@ -121,7 +121,6 @@ namespace VBAEngine.Interop.Unsafe
 
         internal ScopedDispatch() : base(null)
         {
-            Marshal.AddRef((IntPtr)self);
             Module1.RegistIDispatchWrapper(this, true);
         }
 

@@ -44,7 +44,6 @@ namespace VBAEngine.Interop.Unsafe
             {
                 result->vt = (short)Constants.VT_UNKNOWN;
                 result->punkVal = (IUnknown*)new EnumVariant((IEnumerable)target).self;
-                Marshal.AddRef((IntPtr)result->punkVal);
                 return Module1.S_OK;
             }
             List<MemberInfo> members = TypeProvider.Get(target.GetType()).Find(dispId);
@@ -217,7 +216,6 @@ namespace VBAEngine.Interop.Unsafe
             if (!g_types.TryGetValue(type, out provider))
             {
                 provider = new TypeProvider(type);
-                Marshal.AddRef((IntPtr)provider.self);
                 g_types.Add(type, provider);
             }
             return provider;

@@ -21,6 +21,7 @@ namespace VBAEngine.Interop.Unsafe
         private static readonly Dictionary<IntPtr, ScopedDispatch> g_wrappers = new Dictionary<IntPtr, ScopedDispatch>();
         private static readonly Dictionary<object, IntPtr> g_userFormMap = new Dictionary<object, IntPtr>();
         private static readonly Stack<IntPtr> g_dArrays = new Stack<IntPtr>();
+        private static object g_lastDotNetDispatch;
 
         private static GuidTable* CreateGuidTable()
         {
@@ -55,7 +56,16 @@ namespace VBAEngine.Interop.Unsafe
         }
 
         // DotNetDispatch, ErrObjectDispatch, RuntimeModuleDispatch and the event advisers: one reflection dispatcher.
-        internal static DotNetDispatch* mk(DotNetDispatch* memory, object obj) { return (DotNetDispatch*)new Dispatcher(memory, obj, null).self; }
+        // The caller keeps no reference to a DotNetDispatch but its RCW: make that RCW here, and hold it until the
+        // caller has fetched it, so that Mono's RCW owns the only reference.
+        internal static DotNetDispatch* mk(DotNetDispatch* memory, object obj)
+        {
+            Dispatcher dispatcher = new Dispatcher(memory, obj, null);
+            g_lastDotNetDispatch = Marshal.GetObjectForIUnknown((IntPtr)dispatcher.self);
+            Release(dispatcher.self);
+            return (DotNetDispatch*)dispatcher.self;
+        }
+
         internal static ErrObjectDispatch* my(ErrObjectDispatch* memory, ErrObject errObj) { return (ErrObjectDispatch*)new Dispatcher(memory, errObj, null).self; }
         internal static RuntimeModuleDispatch* nx(RuntimeModuleDispatch* memory, RuntimeModuleBase module, string prefix = null) { return (RuntimeModuleDispatch*)new Dispatcher(memory, module, prefix).self; }
         internal static void ob(RuntimeModuleDispatch* dispatch) { ((NativeObject*)dispatch)->enabled = 0; }
@@ -70,7 +80,6 @@ namespace VBAEngine.Interop.Unsafe
         {
             IntPtr old;
             *adviser = (UserFormEventAdviser*)nx((RuntimeModuleDispatch*)@new((uint)sizeof(NativeObject)), module, prefix);
-            Marshal.AddRef((IntPtr)(*adviser));
             if (g_userFormMap.TryGetValue(form, out old))
                 Release((void*)old);
             g_userFormMap[form] = (IntPtr)(*adviser);

@@ -74,10 +74,8 @@ namespace VBAEngine.Interop
                 Module1.Release(dispatchComObject);
                 dispatchComObject = null;
                 bCastDispatch = false;
-                if (!finalizer && (null != errObjectDiapatch || null != runtimeModuleDiapatch))
-                {
-                    Marshal.ReleaseComObject(comObject);
-                }
+                Module1.Release(errObjectDiapatch);
+                Module1.Release(runtimeModuleDiapatch);
                 comObject = null;
                 errObjectDiapatch = null;
                 runtimeModuleDiapatch = null;

@@ -17,7 +17,6 @@ namespace VBAEngine.Interop
             ((ComTypes.IConnectionPointContainer)control).FindConnectionPoint(ref iid, out point);
             connectionPoint = (IConnectionPoint*)Marshal.GetComInterfaceForObject(point, typeof(ComTypes.IConnectionPoint));
             diapatch = Module1.nx((RuntimeModuleDispatch*)Module1.@new((uint)sizeof(RuntimeModuleDispatch)), module, control.Name);
-            Marshal.AddRef((IntPtr)diapatch);
             connectionPoint->Advise(diapatch, &cookie);
             dwCookie = cookie;
         }
