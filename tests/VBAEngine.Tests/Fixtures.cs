@@ -17,9 +17,9 @@ namespace VBAEngine.Tests
     {
         public string Name = "counter";
         public int Value { get; set; }
-        public int Add(int a, int b = 1) { return Value += a + b; }
-        public void Twice(ref int x) { x *= 2; }
-        public void Fail() { throw new COMException("Disk full", unchecked((int)0x800A003D)); }
+        [DispId(1)] public int Add(int a, int b = 1) { return Value += a + b; }
+        [DispId(2)] public void Twice(ref int x) { x *= 2; }
+        [DispId(3)] public void Fail() { throw new COMException("Disk full", unchecked((int)0x800A003D)); }
     }
 
     // Plays a compiled VBA module: the runtime hands such modules to the library.

@@ -194,7 +194,7 @@ namespace VBAEngine.Interop.Unsafe
                 {
                     i = names.Count;
                     names.Add(member.Name);
-                    ids.Add(member.GetCustomAttribute<DispIdAttribute>()?.Value ?? (member.Name == defaultMember ? Module1.DISPID_VALUE : i + 1));
+                    ids.Add(member.GetCustomAttribute<DispIdAttribute>()?.Value ?? (member.Name == defaultMember ? Module1.DISPID_VALUE : 0x60020000 + i));
                     members.Add(new List<MemberInfo>());
                 }
                 members[i].Add(member);
