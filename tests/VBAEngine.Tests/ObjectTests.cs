@@ -27,8 +27,9 @@ namespace VBAEngine.Tests
         }
 
         [Fact]
-        public void ReferenceCountParentAndCache()
+        public void ReferenceCountParentCacheAndClear()
         {
+            ComUtil.Initialize();
             VBAComObject obj = VBAComObject.Create(new Counter()), parent = VBAComObject.Create(new Counter());
             obj.Add();
             obj.SetParent(parent);
@@ -49,6 +50,7 @@ namespace VBAEngine.Tests
             Assert.False(ComUtil.IsComCachable());
             objMng.Clear();
             Assert.NotSame(second, Com.RoundTrip(wrapped, objMng).GetObject());
+            ComUtil.Uninitialize();
         }
     }
 }
