@@ -118,7 +118,7 @@ namespace VBAEngine.Interop
 
         public partial class VBAComObjectDebugView
         {
-            private static unsafe void CollectMembers(List<Member> memberList, List<Member> refMemberList, VBAComObject obj, ITypeInfo* typeInfo, ScopedITypeInfo* infoPtr, Boolean recursive)
+            private static unsafe void CollectMembers(List<Member> memberList, List<Member> refMemberList, VBAComObject obj, ITypeInfo* typeInfo, ScopedITypeInfo* infoPtr, Boolean topLevel)
             {
                 if (null == typeInfo)
                 {
