@@ -105,18 +105,27 @@ namespace VBAEngine.Interop.Unsafe
         internal static IVBAComObject FindIDispatchWrapper(IDispatch* p)
         {
             ScopedDispatch wrapper;
-            return g_wrappers.TryGetValue((IntPtr)p, out wrapper) ? wrapper.info.GetIVBAComObject() : null;
+            lock (g_wrappers)
+                return g_wrappers.TryGetValue((IntPtr)p, out wrapper) ? wrapper.info.GetIVBAComObject() : null;
         }
 
+        // Wrappers are also released from the finalizer thread.
         internal static void RegistIDispatchWrapper(ScopedDispatch wrapper, bool regist)
         {
-            if (regist)
-                g_wrappers[(IntPtr)wrapper.self] = wrapper;
-            else
-                g_wrappers.Remove((IntPtr)wrapper.self);
+            lock (g_wrappers)
+            {
+                if (regist)
+                    g_wrappers[(IntPtr)wrapper.self] = wrapper;
+                else
+                    g_wrappers.Remove((IntPtr)wrapper.self);
+            }
         }
 
-        internal static void RemoveAllIDispatchWrapper() { g_wrappers.Clear(); }
+        internal static void RemoveAllIDispatchWrapper()
+        {
+            lock (g_wrappers)
+                g_wrappers.Clear();
+        }
 
         // ScopedITypeInfo
         internal static ScopedITypeInfo* rq()
