@@ -13,8 +13,6 @@ namespace VBAEngine.Interop.Unsafe
     // With a prefix (event sinks), the name "Click" means the member "<prefix>_Click".
     internal sealed unsafe class Dispatcher : DispatchBase
     {
-        private const int DispParamNotFound = -2147352572;
-
         internal readonly object target;
         private readonly string prefix;
 
@@ -98,7 +96,7 @@ namespace VBAEngine.Interop.Unsafe
                     for (int j = 0; j < parameters.Length; j++)
                     {
                         Variant v = j < args.Count && IntPtr.Zero != args[j] ? ComConverter.ConvertToVBARuntimeVariant((tagVARIANT*)args[j], null) : Variant.CreateMissing();
-                        bool missing = VariantTypeCode.VarTypeCode_Error == v.TypeCode && DispParamNotFound == v.ErrorValue();
+                        bool missing = VariantTypeCode.VarTypeCode_Error == v.TypeCode && Variant.CreateMissing().ErrorValue() == v.ErrorValue();
                         callArgs[j] = missing && parameters[j].HasDefaultValue ? parameters[j].DefaultValue : ToParameter(v, parameters[j].ParameterType);
                     }
                     object ret = method.Invoke(target, callArgs);
