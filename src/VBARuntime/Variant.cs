@@ -81,6 +81,7 @@ namespace VBARuntime.Model
             case byte by: return new Variant(VariantTypeCode.VarTypeCode_Byte, by);
             case DBNull n: return CreateNull();
             case VariantArray a: return CreateArray(a);
+            case Enum e: return FromObject(Convert.ChangeType(e, e.GetTypeCode()));
             default: return CreateObject(obj);
             }
         }

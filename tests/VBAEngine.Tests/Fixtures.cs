@@ -16,6 +16,7 @@ namespace VBAEngine.Tests
     public class Counter
     {
         public string Name = "counter";
+        public System.DayOfWeek Day;
         public int Value { get; set; }
         [DispId(1)] public int Add(int a, int b = 1) { return Value += a + b; }
         [DispId(2)] public void Twice(ref int x) { x *= 2; }

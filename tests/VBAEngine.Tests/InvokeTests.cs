@@ -34,6 +34,9 @@ namespace VBAEngine.Tests
             Variant obj = Com.Wrap(counter);
             Assert.Equal(7, ComUtil.LateCall(obj, null, "add", Args(5, 2), new[] { "b" }, null, false).LongValue());
             Assert.Equal("counter", ComUtil.LateGet(obj, null, "Name", null, null, null).StringValue());
+            ComUtil.LateLet(obj, null, "Day", Args(3), null, null);
+            Assert.Equal(System.DayOfWeek.Wednesday, counter.Day);
+            Assert.Equal(3, ComUtil.LateGet(obj, null, "Day", null, null, null).LongValue());
             Assert.Equal("Hello VBA", ComUtil.LateCall(Com.Wrap(new VbaModule()), null, "Greet", Args("VBA"), null, null, false).StringValue());
 
             VBAComObject comObj = (VBAComObject)obj.GetObject();

@@ -145,7 +145,7 @@ namespace VBAEngine.Interop.Unsafe
             if (typeof(Variant) == type)
                 return v;
             object obj = v.ToObject();
-            return null == obj || type.IsInstanceOfType(obj) ? obj : Convert.ChangeType(obj, type);
+            return null == obj || type.IsInstanceOfType(obj) ? obj : type.IsEnum ? Enum.ToObject(type, Convert.ChangeType(obj, Enum.GetUnderlyingType(type))) : Convert.ChangeType(obj, type);
         }
     }
 
