@@ -16,22 +16,22 @@ namespace VBAEngine.Interop
 
         public unsafe CustomITypeInfo(ITypeInfo* typeInfo)
         {
-            unmanagedTypeInfo = Module1.rq();
+            unmanagedTypeInfo = Module1.NewScopedITypeInfo();
             needReleaseManagedTypeInfo = false;
             managedTypeInfo = null;
             createdSimpleFuncDescArray = false;
             simpleFuncDescArray = null;
-            Module1.ry(unmanagedTypeInfo, typeInfo);
+            Module1.InitScopedITypeInfo(unmanagedTypeInfo, typeInfo);
         }
 
         private unsafe CustomITypeInfo(System.Runtime.InteropServices.ComTypes.ITypeInfo typeInfo, [MarshalAs(UnmanagedType.U1)] bool needRelease)
         {
-            unmanagedTypeInfo = Module1.rq();
+            unmanagedTypeInfo = Module1.NewScopedITypeInfo();
             needReleaseManagedTypeInfo = needRelease;
             managedTypeInfo = typeInfo;
             createdSimpleFuncDescArray = false;
             simpleFuncDescArray = null;
-            Module1.rz(unmanagedTypeInfo, typeInfo);
+            Module1.InitScopedITypeInfo(unmanagedTypeInfo, typeInfo);
         }
 
         public static VBARuntime.Util.ICustomITypeInfo CreateCustomITypeInfo(System.Runtime.InteropServices.ComTypes.ITypeInfo typeInfo, [MarshalAs(UnmanagedType.U1)] bool needRelease)
@@ -73,7 +73,7 @@ namespace VBAEngine.Interop
             {
                 return false;
             }
-            return Module1.se(unmanagedTypeInfo, ref result, memid);
+            return Module1.GetFuncName(unmanagedTypeInfo, ref result, memid);
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -84,7 +84,7 @@ namespace VBAEngine.Interop
             {
                 return false;
             }
-            return Module1.si(unmanagedTypeInfo, result, memid);
+            return Module1.GetFuncDesc(unmanagedTypeInfo, result, memid);
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -95,19 +95,19 @@ namespace VBAEngine.Interop
             {
                 return false;
             }
-            return Module1.sj(unmanagedTypeInfo, result, memName);
+            return Module1.GetFuncDescByMemberName(unmanagedTypeInfo, result, memName);
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         public virtual unsafe bool IsDualInterface()
         {
-            return Module1.sc(this.unmanagedTypeInfo);
+            return Module1.IsDualInterface(this.unmanagedTypeInfo);
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         public virtual unsafe bool HasField()
         {
-            return Module1.sd(this.unmanagedTypeInfo);
+            return Module1.HasField(this.unmanagedTypeInfo);
         }
 
         private unsafe void Destroy([MarshalAs(UnmanagedType.U1)] bool bFinalizer)
@@ -119,17 +119,17 @@ namespace VBAEngine.Interop
             {
                 if (bFinalizer)
                 {
-                    Module1.ru(unmanagedTypeInfo);
+                    Module1.DetachScopedITypeInfo(unmanagedTypeInfo);
                     ScopedITypeInfo* ptr = this.unmanagedTypeInfo;
                     if (ptr != null)
                     {
-                        Module1.rt(ptr);
+                        Module1.DestructScopedITypeInfo(ptr);
                         Module1.delete((void*)ptr, 20u);
                     }
                 }
                 else
                 {
-                    Module1.rr(unmanagedTypeInfo);
+                    Module1.DeleteScopedITypeInfo(unmanagedTypeInfo);
                 }
                 this.unmanagedTypeInfo = null;
             }

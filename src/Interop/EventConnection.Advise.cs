@@ -16,7 +16,7 @@ namespace VBAEngine.Interop
             uint cookie;
             ((ComTypes.IConnectionPointContainer)control).FindConnectionPoint(ref iid, out point);
             connectionPoint = (IConnectionPoint*)Marshal.GetComInterfaceForObject(point, typeof(ComTypes.IConnectionPoint));
-            diapatch = Module1.nx((RuntimeModuleDispatch*)Module1.@new((uint)sizeof(RuntimeModuleDispatch)), module, control.Name);
+            diapatch = Module1.ConstructRuntimeModuleDispatch((RuntimeModuleDispatch*)Module1.@new((uint)sizeof(RuntimeModuleDispatch)), module, control.Name);
             connectionPoint->Advise(diapatch, &cookie);
             dwCookie = cookie;
         }

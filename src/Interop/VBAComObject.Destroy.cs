@@ -108,7 +108,7 @@ namespace VBAEngine.Interop
                 {
                     using (ITypeInfoResult result = new ITypeInfoResult())
                     {
-                        Module1.GetTypeInfoResult(Module1.rw(Module1.rf(getScopedIDispatch())), result);
+                        Module1.GetTypeInfoResult(Module1.GetTypeInfoOfScopedITypeInfo(Module1.GetScopedITypeInfo(getScopedIDispatch())), result);
                         typeName = result.GetTypeName() ?? string.Empty;
                     }
                 }

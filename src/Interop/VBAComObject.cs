@@ -132,7 +132,7 @@ namespace VBAEngine.Interop
             {
                 if (memory != null)
                 {
-                    dispatch = Module1.mk(memory, obj);
+                    dispatch = Module1.ConstructDotNetDispatch(memory, obj);
                 }
                 else
                 {
@@ -164,7 +164,7 @@ namespace VBAEngine.Interop
             {
                 if (memory != null)
                 {
-                    errDispatch = Module1.my(memory, errObj);// new ErrObjectDispatch(errObj)
+                    errDispatch = Module1.ConstructErrObjectDispatch(memory, errObj);// new ErrObjectDispatch(errObj)
                 }
                 else
                 {
@@ -189,7 +189,7 @@ namespace VBAEngine.Interop
             {
                 if (memory != null)
                 {
-                    moduleDispatch = Module1.nx(memory, rModule);// new RuntimeModuleDispatch(rModule);
+                    moduleDispatch = Module1.ConstructRuntimeModuleDispatch(memory, rModule);// new RuntimeModuleDispatch(rModule);
                 }
                 else
                 {
@@ -220,14 +220,14 @@ namespace VBAEngine.Interop
 
             if (scopedDispatch == null)
             {
-                ScopedIDispatchImpl* impl = Module1.qt();
+                ScopedIDispatchImpl* impl = Module1.NewScopedIDispatchImpl();
                 scopedDispatch = impl;
-                scopedDispatchInfo = Module1.ra(impl);
+                scopedDispatchInfo = Module1.GetVBAComObjectInfo(impl);
             }
             if (!bInitScopedDispatch)
             {
                 scopedDispatchInfo.SetIVBAComObjectAndRuntimeModuleBase(this);
-                Module1.rc(scopedDispatch, this);
+                Module1.InitScopedImpl(scopedDispatch, this);
                 bInitScopedDispatch = true;
             }
             return scopedDispatch;
@@ -238,15 +238,15 @@ namespace VBAEngine.Interop
             
             if (scopedUnknown == null)
             {
-                ScopedIUnknownImpl* impl = Module1.qb();
+                ScopedIUnknownImpl* impl = Module1.NewScopedIUnknownImpl();
                 scopedUnknown = impl;
-                scopedUnknownInfo = Module1.qi(impl);
+                scopedUnknownInfo = Module1.GetVBAComObjectInfo(impl);
                 
             }
             if (!bInitScopedUnknown)
             {
                 scopedUnknownInfo.SetIVBAComObjectAndRuntimeModuleBase(this);
-                Module1.qk(scopedUnknown, this);
+                Module1.InitScopedImpl(scopedUnknown, this);
                 bInitScopedUnknown = true;
             }
             return scopedUnknown;
@@ -328,14 +328,14 @@ namespace VBAEngine.Interop
             RuntimeModuleDispatch* runtimeModuleDiapatch = this.runtimeModuleDiapatch;
             if (IntPtr.Zero != (IntPtr)runtimeModuleDiapatch)
             {
-                Module1.ob(runtimeModuleDiapatch);
+                Module1.StopInvoke(runtimeModuleDiapatch);
             }
             else
             {
                 ErrObjectDispatch* errObjectDiapatch = this.errObjectDiapatch;
                 if (IntPtr.Zero != (IntPtr)errObjectDiapatch)
                 {
-                    Module1.nb(errObjectDiapatch);
+                    Module1.StopInvoke(errObjectDiapatch);
                 }
             }
         }
@@ -549,8 +549,8 @@ namespace VBAEngine.Interop
                             ScopedIDispatchImpl* impl = target.getScopedIDispatch();
                             if (null != impl)
                             {
-                                ScopedITypeInfo* infoPtr = Module1.rf(impl);
-                                ITypeInfo* typeInfo = Module1.rw(infoPtr);
+                                ScopedITypeInfo* infoPtr = Module1.GetScopedITypeInfo(impl);
+                                ITypeInfo* typeInfo = Module1.GetTypeInfoOfScopedITypeInfo(infoPtr);
                                 List<Member> refMemberList = new List<Member>();
                                 CollectMembers(memberList, refMemberList, comObject, typeInfo, infoPtr, true);
                                 if (refMemberList.Count > 0)

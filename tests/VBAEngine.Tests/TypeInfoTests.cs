@@ -20,7 +20,7 @@ namespace VBAEngine.Tests
     {
         static ITypeInfo* TypeInfoOf(object obj)
         {
-            return Module1.rw(Module1.rf(VBAComObject.Create(obj).getScopedIDispatch()));
+            return Module1.GetTypeInfoOfScopedITypeInfo(Module1.GetScopedITypeInfo(VBAComObject.Create(obj).getScopedIDispatch()));
         }
 
         [Fact]

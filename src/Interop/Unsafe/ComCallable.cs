@@ -136,7 +136,7 @@ namespace VBAEngine.Interop.Unsafe
         {
             if (null == scopedTypeInfo)
             {
-                scopedTypeInfo = Module1.rq();
+                scopedTypeInfo = Module1.NewScopedITypeInfo();
                 scopedTypeInfo->typeInfo = null == inner ? null : Module1.GetTypeInfoOfDispatch(inner);
             }
             return scopedTypeInfo;
@@ -155,7 +155,7 @@ namespace VBAEngine.Interop.Unsafe
         {
             Module1.RegistIDispatchWrapper(this, false);
             if (null != scopedTypeInfo)
-                Module1.rr(scopedTypeInfo);
+                Module1.DeleteScopedITypeInfo(scopedTypeInfo);
             SetInner(null);
             info.Clear();
         }

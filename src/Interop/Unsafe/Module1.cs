@@ -58,7 +58,7 @@ namespace VBAEngine.Interop.Unsafe
         // DotNetDispatch, ErrObjectDispatch, RuntimeModuleDispatch and the event advisers: one reflection dispatcher.
         // The caller keeps no reference to a DotNetDispatch but its RCW: make that RCW here, and hold it until the
         // caller has fetched it, so that Mono's RCW owns the only reference.
-        internal static DotNetDispatch* mk(DotNetDispatch* memory, object obj)
+        internal static DotNetDispatch* ConstructDotNetDispatch(DotNetDispatch* memory, object obj)
         {
             Dispatcher dispatcher = new Dispatcher(memory, obj, null);
             g_lastDotNetDispatch = Marshal.GetObjectForIUnknown((IntPtr)dispatcher.self);
@@ -66,10 +66,10 @@ namespace VBAEngine.Interop.Unsafe
             return (DotNetDispatch*)dispatcher.self;
         }
 
-        internal static ErrObjectDispatch* my(ErrObjectDispatch* memory, ErrObject errObj) { return (ErrObjectDispatch*)new Dispatcher(memory, errObj, null).self; }
-        internal static RuntimeModuleDispatch* nx(RuntimeModuleDispatch* memory, RuntimeModuleBase module, string prefix = null) { return (RuntimeModuleDispatch*)new Dispatcher(memory, module, prefix).self; }
-        internal static void ob(RuntimeModuleDispatch* dispatch) { ((NativeObject*)dispatch)->enabled = 0; }
-        internal static void nb(ErrObjectDispatch* dispatch) { ((NativeObject*)dispatch)->enabled = 0; }
+        internal static ErrObjectDispatch* ConstructErrObjectDispatch(ErrObjectDispatch* memory, ErrObject errObj) { return (ErrObjectDispatch*)new Dispatcher(memory, errObj, null).self; }
+        internal static RuntimeModuleDispatch* ConstructRuntimeModuleDispatch(RuntimeModuleDispatch* memory, RuntimeModuleBase module, string prefix = null) { return (RuntimeModuleDispatch*)new Dispatcher(memory, module, prefix).self; }
+        internal static void StopInvoke(RuntimeModuleDispatch* dispatch) { ((NativeObject*)dispatch)->enabled = 0; }
+        internal static void StopInvoke(ErrObjectDispatch* dispatch) { ((NativeObject*)dispatch)->enabled = 0; }
 
         internal static RuntimeModuleBase GetRuntimeModuleOfDispatch(IDispatch* p)
         {
@@ -79,7 +79,7 @@ namespace VBAEngine.Interop.Unsafe
         internal static object CreateUserFormEventAdviser(RuntimeModuleBase module, string prefix, object form, UserFormEventAdviser** adviser)
         {
             IntPtr old;
-            *adviser = (UserFormEventAdviser*)nx((RuntimeModuleDispatch*)@new((uint)sizeof(NativeObject)), module, prefix);
+            *adviser = (UserFormEventAdviser*)ConstructRuntimeModuleDispatch((RuntimeModuleDispatch*)@new((uint)sizeof(NativeObject)), module, prefix);
             if (g_userFormMap.TryGetValue(form, out old))
                 Release((void*)old);
             g_userFormMap[form] = (IntPtr)(*adviser);
@@ -94,13 +94,13 @@ namespace VBAEngine.Interop.Unsafe
         }
 
         // ScopedIDispatchImpl / ScopedIUnknownImpl: the wrapper a VBA object is handed to COM as.
-        internal static ScopedIDispatchImpl* qt() { return (ScopedIDispatchImpl*)new ScopedDispatch().self; }
-        internal static VBAComObjectInfo ra(ScopedIDispatchImpl* impl) { return ((ScopedDispatch)ComCallable.Of(impl)).info; }
-        internal static void rc(ScopedIDispatchImpl* impl, VBAComObject obj) { ((ScopedDispatch)ComCallable.Of(impl)).SetInner(obj.GetIDispatch()); }
-        internal static ScopedIUnknownImpl* qb() { return (ScopedIUnknownImpl*)qt(); }
-        internal static VBAComObjectInfo qi(ScopedIUnknownImpl* impl) { return ra((ScopedIDispatchImpl*)impl); }
-        internal static void qk(ScopedIUnknownImpl* impl, VBAComObject obj) { rc((ScopedIDispatchImpl*)impl, obj); }
-        internal static ScopedITypeInfo* rf(ScopedIDispatchImpl* impl) { return ((ScopedDispatch)ComCallable.Of(impl)).GetScopedITypeInfo(); }
+        internal static ScopedIDispatchImpl* NewScopedIDispatchImpl() { return (ScopedIDispatchImpl*)new ScopedDispatch().self; }
+        internal static VBAComObjectInfo GetVBAComObjectInfo(ScopedIDispatchImpl* impl) { return ((ScopedDispatch)ComCallable.Of(impl)).info; }
+        internal static void InitScopedImpl(ScopedIDispatchImpl* impl, VBAComObject obj) { ((ScopedDispatch)ComCallable.Of(impl)).SetInner(obj.GetIDispatch()); }
+        internal static ScopedIUnknownImpl* NewScopedIUnknownImpl() { return (ScopedIUnknownImpl*)NewScopedIDispatchImpl(); }
+        internal static VBAComObjectInfo GetVBAComObjectInfo(ScopedIUnknownImpl* impl) { return GetVBAComObjectInfo((ScopedIDispatchImpl*)impl); }
+        internal static void InitScopedImpl(ScopedIUnknownImpl* impl, VBAComObject obj) { InitScopedImpl((ScopedIDispatchImpl*)impl, obj); }
+        internal static ScopedITypeInfo* GetScopedITypeInfo(ScopedIDispatchImpl* impl) { return ((ScopedDispatch)ComCallable.Of(impl)).GetScopedITypeInfo(); }
 
         internal static IVBAComObject FindIDispatchWrapper(IDispatch* p)
         {
@@ -128,30 +128,30 @@ namespace VBAEngine.Interop.Unsafe
         }
 
         // ScopedITypeInfo
-        internal static ScopedITypeInfo* rq()
+        internal static ScopedITypeInfo* NewScopedITypeInfo()
         {
             ScopedITypeInfo* s = (ScopedITypeInfo*)@new((uint)sizeof(ScopedITypeInfo));
             s->typeInfo = null;
             return s;
         }
 
-        internal static void ry(ScopedITypeInfo* s, ITypeInfo* typeInfo)
+        internal static void InitScopedITypeInfo(ScopedITypeInfo* s, ITypeInfo* typeInfo)
         {
             s->typeInfo = typeInfo;
             if (null != typeInfo)
                 Marshal.AddRef((IntPtr)typeInfo);
         }
 
-        internal static void rz(ScopedITypeInfo* s, ComTypes.ITypeInfo typeInfo)
+        internal static void InitScopedITypeInfo(ScopedITypeInfo* s, ComTypes.ITypeInfo typeInfo)
         {
             s->typeInfo = null == typeInfo ? null : (ITypeInfo*)Marshal.GetComInterfaceForObject(typeInfo, typeof(ComTypes.ITypeInfo));
         }
 
-        internal static ITypeInfo* rw(ScopedITypeInfo* s) { return s->typeInfo; }
-        internal static bool se(ScopedITypeInfo* s, ref string name, int memid) { return GetDefaultMemberName(s->typeInfo, ref name, memid); }
-        internal static bool si(ScopedITypeInfo* s, CustomFuncDesc result, int memid) { return FindFuncDesc(s->typeInfo, result, memid); }
+        internal static ITypeInfo* GetTypeInfoOfScopedITypeInfo(ScopedITypeInfo* s) { return s->typeInfo; }
+        internal static bool GetFuncName(ScopedITypeInfo* s, ref string name, int memid) { return GetDefaultMemberName(s->typeInfo, ref name, memid); }
+        internal static bool GetFuncDesc(ScopedITypeInfo* s, CustomFuncDesc result, int memid) { return FindFuncDesc(s->typeInfo, result, memid); }
 
-        internal static bool sj(ScopedITypeInfo* s, CustomFuncDesc result, string name)
+        internal static bool GetFuncDescByMemberName(ScopedITypeInfo* s, CustomFuncDesc result, string name)
         {
             int memid;
             fixed (char* p = name)
@@ -163,19 +163,19 @@ namespace VBAEngine.Interop.Unsafe
             return FindFuncDesc(s->typeInfo, result, memid);
         }
 
-        internal static bool sc(ScopedITypeInfo* s) { return null != s->typeInfo && 0 != (GetTypeAttr(s->typeInfo).wTypeFlags & ComTypes.TYPEFLAGS.TYPEFLAG_FDUAL); }
-        internal static bool sd(ScopedITypeInfo* s) { return null != s->typeInfo && 0 < GetTypeAttr(s->typeInfo).cVars; }
-        internal static void ru(ScopedITypeInfo* s) { s->typeInfo = null; }
+        internal static bool IsDualInterface(ScopedITypeInfo* s) { return null != s->typeInfo && 0 != (GetTypeAttr(s->typeInfo).wTypeFlags & ComTypes.TYPEFLAGS.TYPEFLAG_FDUAL); }
+        internal static bool HasField(ScopedITypeInfo* s) { return null != s->typeInfo && 0 < GetTypeAttr(s->typeInfo).cVars; }
+        internal static void DetachScopedITypeInfo(ScopedITypeInfo* s) { s->typeInfo = null; }
 
-        internal static void rt(ScopedITypeInfo* s)
+        internal static void DestructScopedITypeInfo(ScopedITypeInfo* s)
         {
             Release(s->typeInfo);
             s->typeInfo = null;
         }
 
-        internal static void rr(ScopedITypeInfo* s)
+        internal static void DeleteScopedITypeInfo(ScopedITypeInfo* s)
         {
-            rt(s);
+            DestructScopedITypeInfo(s);
             delete(s, (uint)sizeof(ScopedITypeInfo));
         }
 
