@@ -16,8 +16,8 @@ namespace VBAEngine.Interop
             uint cookie;
             ((ComTypes.IConnectionPointContainer)control).FindConnectionPoint(ref iid, out point);
             connectionPoint = (IConnectionPoint*)Marshal.GetComInterfaceForObject(point, typeof(ComTypes.IConnectionPoint));
-            diapatch = Module1.ConstructRuntimeModuleDispatch((RuntimeModuleDispatch*)Module1.@new((uint)sizeof(RuntimeModuleDispatch)), module, control.Name);
-            connectionPoint->Advise(diapatch, &cookie);
+            dispatch = Module1.ConstructRuntimeModuleDispatch((RuntimeModuleDispatch*)Module1.@new((uint)sizeof(RuntimeModuleDispatch)), module, control.Name);
+            connectionPoint->Advise(dispatch, &cookie);
             dwCookie = cookie;
         }
 
@@ -28,9 +28,9 @@ namespace VBAEngine.Interop
                 connectionPoint->Unadvise(dwCookie);
                 Module1.Release(connectionPoint);
             }
-            Module1.Release(diapatch);
+            Module1.Release(dispatch);
             connectionPoint = null;
-            diapatch = null;
+            dispatch = null;
             dwCookie = 0;
         }
     }

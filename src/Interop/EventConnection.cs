@@ -11,14 +11,14 @@ namespace VBAEngine.Interop
     public partial class EventConnection : IDisposable
     {
         // IDispatch, IUnknown キャスト用
-        private unsafe RuntimeModuleDispatch* diapatch;
+        private unsafe RuntimeModuleDispatch* dispatch;
 
         private unsafe IConnectionPoint* connectionPoint;
         private UInt32 dwCookie;
 
         public unsafe EventConnection()
         {
-            diapatch = null;
+            dispatch = null;
             connectionPoint = null;
             dwCookie = 0;
         }

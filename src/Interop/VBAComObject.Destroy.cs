@@ -74,11 +74,11 @@ namespace VBAEngine.Interop
                 Module1.Release(dispatchComObject);
                 dispatchComObject = null;
                 bCastDispatch = false;
-                Module1.Release(errObjectDiapatch);
-                Module1.Release(runtimeModuleDiapatch);
+                Module1.Release(errObjectDispatch);
+                Module1.Release(runtimeModuleDispatch);
                 comObject = null;
-                errObjectDiapatch = null;
-                runtimeModuleDiapatch = null;
+                errObjectDispatch = null;
+                runtimeModuleDispatch = null;
                 errObject = null;
                 runtimeModule = null;
                 runtimeProject = null;

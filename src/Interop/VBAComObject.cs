@@ -26,9 +26,9 @@ namespace VBAEngine.Interop
         private IVBAComObject parentObject;
 
         // IDispatch, IUnknown キャスト用
-        private unsafe ErrObjectDispatch* errObjectDiapatch;
+        private unsafe ErrObjectDispatch* errObjectDispatch;
         private ErrObject errObject;
-        private unsafe RuntimeModuleDispatch* runtimeModuleDiapatch;
+        private unsafe RuntimeModuleDispatch* runtimeModuleDispatch;
         private RuntimeModuleBase runtimeModule;
         private RuntimeProject runtimeProject;
         private bool bCastDispatch;
@@ -176,9 +176,8 @@ namespace VBAEngine.Interop
                 Module1.delete(memory, 32);
                 throw;
             }
-            errObjectDiapatch = errDispatch;
-            IntPtr @as = new IntPtr((void*)errDispatch);
-            comObject = Marshal.GetObjectForIUnknown(@as);
+            errObjectDispatch = errDispatch;
+            comObject = Marshal.GetObjectForIUnknown((IntPtr)errDispatch);
         }
         private unsafe VBAComObject(RuntimeModuleBase rModule)
         {
@@ -201,9 +200,8 @@ namespace VBAEngine.Interop
                 Module1.delete(memory, 36);
                 throw;
             }
-            runtimeModuleDiapatch = moduleDispatch;
-            IntPtr @as = new IntPtr((void*)moduleDispatch);
-            comObject = Marshal.GetObjectForIUnknown(@as);
+            runtimeModuleDispatch = moduleDispatch;
+            comObject = Marshal.GetObjectForIUnknown((IntPtr)moduleDispatch);
         }
         private unsafe VBAComObject(Object comObj)
         {
@@ -325,18 +323,13 @@ namespace VBAEngine.Interop
         }
         public virtual unsafe void StopInvoke()
         {
-            RuntimeModuleDispatch* runtimeModuleDiapatch = this.runtimeModuleDiapatch;
-            if (IntPtr.Zero != (IntPtr)runtimeModuleDiapatch)
+            if (null != runtimeModuleDispatch)
             {
-                Module1.StopInvoke(runtimeModuleDiapatch);
+                Module1.StopInvoke(runtimeModuleDispatch);
             }
-            else
+            else if (null != errObjectDispatch)
             {
-                ErrObjectDispatch* errObjectDiapatch = this.errObjectDiapatch;
-                if (IntPtr.Zero != (IntPtr)errObjectDiapatch)
-                {
-                    Module1.StopInvoke(errObjectDiapatch);
-                }
+                Module1.StopInvoke(errObjectDispatch);
             }
         }
         /// <summary>
