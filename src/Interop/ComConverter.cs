@@ -373,8 +373,8 @@ namespace VBAEngine.Interop
 
             if(false == va.HasArrayObject())
             {
-                result->vt = (short)((ushort)varValueType | 0x2000u);
-                result->safeArrayPointer = (int)0;
+                result->vt = (short)(varValueType | Constants.VT_ARRAY);
+                result->safeArrayPointer = 0;
             }
             else
             {
@@ -397,7 +397,7 @@ namespace VBAEngine.Interop
                     indices = new int[rank];
                     ConvertToSafeArray(safeArray, va, rank, 0, indices);
 
-                    result->vt = (short)((ushort)varValueType | 0x2000u);
+                    result->vt = (short)(varValueType | Constants.VT_ARRAY);
                     result->safeArrayPointer = (nint)safeArray;
                 }
                 finally {

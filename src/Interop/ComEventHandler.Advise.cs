@@ -15,7 +15,7 @@ namespace VBAEngine.Interop
             this.userForm = form;
             this.adviseChildControls = adviseChildControls;
             this.AdviseUserFormInner(module, prefix, form, adviseChildControls);
-            *((sbyte*)this.pUserFormEventAdviser + 8) = 1;
+            ((NativeObject*)this.pUserFormEventAdviser)->enabled = 1;
         }
 
         public virtual unsafe void AdviseFormControl(RuntimeModuleBase module, string prefix, IFormControl control)
@@ -24,7 +24,7 @@ namespace VBAEngine.Interop
             this.eventPrefixName = prefix;
             this.formControl = control;
             this.AdviseFormControlInner(module, prefix, control);
-            *((sbyte*)this.pUserFormEventAdviser + 8) = 1;
+            ((NativeObject*)this.pUserFormEventAdviser)->enabled = 1;
         }
 
         public virtual void Advise(RuntimeModuleBase module, string prefix, IVBAComObject source)

@@ -82,10 +82,9 @@ namespace VBAEngine.Interop
 
         public virtual unsafe void Unadvise()
         {
-            UserFormEventAdviser* pUserFormEventAdviser = this.pUserFormEventAdviser;
-            if (IntPtr.Zero != (IntPtr)pUserFormEventAdviser)
+            if (null != this.pUserFormEventAdviser)
             {
-                *((sbyte*)pUserFormEventAdviser + 8) = 0;
+                ((NativeObject*)this.pUserFormEventAdviser)->enabled = 0;
             }
             this.UnadviseInner();
             Boolean flag = false;
@@ -134,10 +133,9 @@ namespace VBAEngine.Interop
             RuntimeModuleBase dispatchModule = this.dispatchModule;
             if ((null != dispatchModule) && !dispatchModule.IsDisposed)
             {
-                UserFormEventAdviser* pUserFormEventAdviser = this.pUserFormEventAdviser;
-                if (IntPtr.Zero != (IntPtr)pUserFormEventAdviser)
+                if (null != this.pUserFormEventAdviser)
                 {
-                    *((sbyte*)pUserFormEventAdviser + 8) = 0;
+                    ((NativeObject*)this.pUserFormEventAdviser)->enabled = 0;
                 }
                 UserForm userForm = this.userForm;
                 if (null != userForm)
@@ -152,10 +150,9 @@ namespace VBAEngine.Interop
                         this.AdviseFormControlInner(this.dispatchModule, this.eventPrefixName, formControl);
                     }
                 }
-                UserFormEventAdviser* pEventAdviser = this.pUserFormEventAdviser;
-                if (IntPtr.Zero != (IntPtr)pEventAdviser)
+                if (null != this.pUserFormEventAdviser)
                 {
-                    *((sbyte*)pEventAdviser + 8) = 1;
+                    ((NativeObject*)this.pUserFormEventAdviser)->enabled = 1;
                 }
                 if (null != this.raiseEventInfo)
                 {
@@ -174,18 +171,16 @@ namespace VBAEngine.Interop
 
         public unsafe void UnadviseForAdviser()
         {
-            UserFormEventAdviser* pEventAdviser = this.pUserFormEventAdviser;
-            if (IntPtr.Zero != (IntPtr)pEventAdviser)
+            if (null != this.pUserFormEventAdviser)
             {
-                *((sbyte*)pEventAdviser + 8) = 0;
+                ((NativeObject*)this.pUserFormEventAdviser)->enabled = 0;
             }
             
             this.UnadviseInner();
             
-            UserFormEventAdviser* pAdviser = this.pUserFormEventAdviser;
-            if (IntPtr.Zero != (IntPtr)pAdviser)
+            if (null != this.pUserFormEventAdviser)
             {
-                *((sbyte*)pAdviser + 8) = 1;
+                ((NativeObject*)this.pUserFormEventAdviser)->enabled = 1;
             }
             if (null != this.dispatchModule)
             {

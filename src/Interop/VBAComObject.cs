@@ -85,7 +85,7 @@ namespace VBAEngine.Interop
         {
             if (null != obj)
             {
-                if (ComUtil.IsComCachable() && g_cacheListSize < 20)
+                if (ComUtil.IsComCachable() && g_cacheListSize < g_cacheList.Length)
                 {
                     g_cacheList[g_cacheListSize] = obj;
                     g_cacheListSize++;
@@ -428,7 +428,7 @@ namespace VBAEngine.Interop
                 fixedReturnValue = null;
 
                 StringBuilder builder = new StringBuilder();
-                if ((returnType & 0x2000) != 0)
+                if ((returnType & Constants.VT_ARRAY) != 0)
                 {
                     builder.Append("Array/");
                 }

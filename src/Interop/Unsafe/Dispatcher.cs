@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using VBAEngine.Compiler;
 using VBARuntime.Model;
 using Windows;
 using ComTypes = System.Runtime.InteropServices.ComTypes;
@@ -48,7 +49,7 @@ namespace VBAEngine.Interop.Unsafe
             if (null == members)
                 return Module1.DISP_E_MEMBERNOTFOUND;
 
-            bool put = 0 != (flags & 12);
+            bool put = 0 != (flags & (ushort)(InvokeType.Let | InvokeType.Set));
             tagVARIANT* rgvarg = (tagVARIANT*)dp->rgvarg;
             tagVARIANT* value = null;
             List<IntPtr> args = new List<IntPtr>();
