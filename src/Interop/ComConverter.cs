@@ -18,7 +18,7 @@ namespace VBAEngine.Interop
             if((nint)var == 0)
                 return Variant.CreateEmpty();
 
-            if(0 != (*(ushort*)var & (ushort)Constants.VT_ARRAY))
+            if(0 != (var->vt & Constants.VT_ARRAY))
                 return ConvertArrayToVBARuntimeVariant(var, objMng);
             else 
                 return ConvertValueToVBARuntimeVariant(var, objMng);
@@ -40,76 +40,76 @@ namespace VBAEngine.Interop
             var baseVarType = (ushort)(varType & 0x0FFF);
             switch (baseVarType)
             {
-            case (int)Constants.VT_I2:
+            case Constants.VT_I2:
                 return typeof(Int16);
 
-            case (int)Constants.VT_I4:
+            case Constants.VT_I4:
                 return typeof(Int32);
 
-            case (int)Constants.VT_R4:
+            case Constants.VT_R4:
                 return typeof(Single);
 
-            case (int)Constants.VT_R8:
+            case Constants.VT_R8:
                 return typeof(Double);
 
-            case (int)Constants.VT_I8:
+            case Constants.VT_I8:
                 return typeof(Int64);
 
-            case (int)Constants.VT_DATE:
+            case Constants.VT_DATE:
                 return typeof(double);
 
-            case (int)Constants.VT_CY:
+            case Constants.VT_CY:
                 return typeof(Int64);
 
-            case (int)Constants.VT_BSTR:
+            case Constants.VT_BSTR:
                 return typeof(IntPtr);
 
-            case (int)Constants.VT_DISPATCH:
+            case Constants.VT_DISPATCH:
                 return typeof(IntPtr);
 
-            case (int)Constants.VT_ERROR:
+            case Constants.VT_ERROR:
                 return typeof(Int32);
 
-            case (int)Constants.VT_BOOL:
+            case Constants.VT_BOOL:
                 return typeof(Boolean);
 
-            case (int)Constants.VT_VARIANT:
+            case Constants.VT_VARIANT:
                 return typeof(COM_VARIANT);
 
-            case (int)Constants.VT_UNKNOWN:
+            case Constants.VT_UNKNOWN:
                 return typeof(IntPtr);
 
-            case (int)Constants.VT_VOID:
+            case Constants.VT_VOID:
                 return typeof(IntPtr);
 
-            case (int)Constants.VT_I1:
+            case Constants.VT_I1:
                 return typeof(SByte);
 
-            case (int)Constants.VT_UI1:
+            case Constants.VT_UI1:
                 return typeof(Byte);
 
-            case (int)Constants.VT_UI2:
+            case Constants.VT_UI2:
                 return typeof(UInt16);
 
-            case (int)Constants.VT_UI4:
+            case Constants.VT_UI4:
                 return typeof(UInt32);
 
-            case (int)Constants.VT_UI8:
+            case Constants.VT_UI8:
                 return typeof(UInt64);
 
-            case (int)Constants.VT_INT:
+            case Constants.VT_INT:
                 return typeof(Int32);
 
-            case (int)Constants.VT_UINT:
+            case Constants.VT_UINT:
                 return typeof(UInt32);
 
-            case (int)Constants.VT_HRESULT:
+            case Constants.VT_HRESULT:
                 return typeof(Int32);
 
-            case (int)Constants.VT_INT_PTR:
+            case Constants.VT_INT_PTR:
                 return typeof(Int32);
 
-            case (int)Constants.VT_UINT_PTR:
+            case Constants.VT_UINT_PTR:
                 return typeof(UInt32);
 
             default:
@@ -137,7 +137,7 @@ namespace VBAEngine.Interop
             Variant v;
             bool fromCache = false;
 
-            if(null != var && (int)Constants.VT_DISPATCH == var->vt)
+            if(null != var && Constants.VT_DISPATCH == var->vt)
             {
                 IDispatch* objId;
 
@@ -150,8 +150,7 @@ namespace VBAEngine.Interop
             }
             if(!fromCache)
             {
-                IntPtr mp = new IntPtr(var);
-                comObj = Marshal.GetObjectForNativeVariant(mp);
+                comObj = Marshal.GetObjectForNativeVariant((IntPtr)var);
                 comAdapter = VBAComObject.Create(comObj);
             }
             if(null != comAdapter)
@@ -170,11 +169,7 @@ namespace VBAEngine.Interop
             }
             else
             {
-                Variant converted;
-
-                converted = Variant.FromObject(comObj);
-
-                return converted;
+                return Variant.FromObject(comObj);
             }
         }
 
@@ -182,40 +177,40 @@ namespace VBAEngine.Interop
         {
             switch (varValueType)
             {
-            case (int)Constants.VT_VARIANT:
+            case Constants.VT_VARIANT:
                 return VariantTypeCode.VarTypeCode_Variant;
 
-            case (int)Constants.VT_I2:
+            case Constants.VT_I2:
                 return VariantTypeCode.VarTypeCode_Integer;
 
-            case (int)Constants.VT_I4:
+            case Constants.VT_I4:
                 return VariantTypeCode.VarTypeCode_Long;
 
-            case (int)Constants.VT_R4:
+            case Constants.VT_R4:
                 return VariantTypeCode.VarTypeCode_Single;
 
-            case (int)Constants.VT_R8:
+            case Constants.VT_R8:
                 return VariantTypeCode.VarTypeCode_Double;
 
-            case (int)Constants.VT_I8:
+            case Constants.VT_I8:
                 return VariantTypeCode.VarTypeCode_LongLong;
 
-            case (int)Constants.VT_CY:
+            case Constants.VT_CY:
                 return VariantTypeCode.VarTypeCode_Currency;
 
-            case (int)Constants.VT_DATE:
+            case Constants.VT_DATE:
                 return VariantTypeCode.VarTypeCode_Date;
 
-            case (int)Constants.VT_BSTR:
+            case Constants.VT_BSTR:
                 return VariantTypeCode.VarTypeCode_String;
 
-            case (int)Constants.VT_DISPATCH:
+            case Constants.VT_DISPATCH:
                 return VariantTypeCode.VarTypeCode_Object;
 
-            case (int)Constants.VT_BOOL:
+            case Constants.VT_BOOL:
                 return VariantTypeCode.VarTypeCode_Boolean;
 
-            case (int)Constants.VT_UI1:
+            case Constants.VT_UI1:
                 return VariantTypeCode.VarTypeCode_Byte;
 
             default:
@@ -246,7 +241,7 @@ namespace VBAEngine.Interop
 
             result->vt = (Int16)Constants.VT_BOOL;
             val = -1;
-            if(false == (bool)vbaVariant.BooleanValue())
+            if(false == vbaVariant.BooleanValue())
                 val = ~val;
             var = (Int16)val;
             result->boolVal = var;
@@ -304,7 +299,7 @@ namespace VBAEngine.Interop
         {
             string str;
 
-            str = (string)vbaVariant.StringValue();
+            str = vbaVariant.StringValue();
             if(null == str)
             {
                 result->vt = (short)Constants.VT_BSTR;
@@ -314,9 +309,8 @@ namespace VBAEngine.Interop
             }
             else
             {
-                IntPtr mp = Marshal.StringToBSTR(str);
                 result->vt = (short)Constants.VT_BSTR;
-                result->bstrVal = (nint)mp.ToPointer();
+                result->bstrVal = Marshal.StringToBSTR(str);
             }
         }
 
@@ -386,9 +380,9 @@ namespace VBAEngine.Interop
                     {
                         int lBound;
 
-                        lBound = (int)va.GetLowerBound(i);
+                        lBound = va.GetLowerBound(i);
                         bounds[i].lLbound = lBound;
-                        bounds[i].cElements = (int)(va.GetUpperBound(i) - lBound + 1);
+                        bounds[i].cElements = va.GetUpperBound(i) - lBound + 1;
                     }
 
                     va.GetEnsuredArrayObject();
@@ -417,7 +411,7 @@ namespace VBAEngine.Interop
             if(errcode > 0)
                 memOffset = errcode - ErrorCodeBase;
             result->vt = (short)Constants.VT_ERROR;
-            result->scode = (int)memOffset;
+            result->scode = memOffset;
         }
 
         unsafe static private ushort VariantTypeCodeToSafeArrayValueType(VariantTypeCode vbaVariantArrayElementTypeCode)
@@ -468,39 +462,39 @@ namespace VBAEngine.Interop
             switch (elemTypeCode)
             {
             case VariantTypeCode.VarTypeCode_Boolean:
-                return (void*)&(((tagVARIANT*)elemData)->boolVal);
+                return &elemData->boolVal;
 
             case VariantTypeCode.VarTypeCode_Byte:
-                return (void*)&(((tagVARIANT*)elemData)->bVal);
+                return &elemData->bVal;
 
             case VariantTypeCode.VarTypeCode_Currency:
-                return (void*)&(((tagVARIANT*)elemData)->cyVal);
+                return &elemData->cyVal;
 
             case VariantTypeCode.VarTypeCode_Double:
-                return (void*)&(((tagVARIANT*)elemData)->dblVal);
+                return &elemData->dblVal;
 
             case VariantTypeCode.VarTypeCode_Single:
-                return (void*)&(((tagVARIANT*)elemData)->fltVal);
+                return &elemData->fltVal;
 
             case VariantTypeCode.VarTypeCode_Integer:
-                return (void*)&(((tagVARIANT*)elemData)->iVal);
+                return &elemData->iVal;
 
             case VariantTypeCode.VarTypeCode_Long:
-                return (void*)&(((tagVARIANT*)elemData)->lVal);
+                return &elemData->lVal;
 
             case VariantTypeCode.VarTypeCode_LongLong:
-                return (void*)&(((tagVARIANT*)elemData)->llVal);
+                return &elemData->llVal;
 
             case VariantTypeCode.VarTypeCode_Date:
-                return (void*)&(((tagVARIANT*)elemData)->dateVal);
+                return &elemData->dateVal;
 
             case VariantTypeCode.VarTypeCode_String:
             case VariantTypeCode.VarTypeCode_FixedLengthString:
             case VariantTypeCode.VarTypeCode_Object:
-                return (void*)*(nint*)&(((tagVARIANT*)elemData)->bstrVal);
+                return (void*)elemData->bstrVal;
 
             default:
-                return (void*)elemData;
+                return elemData;
             }
         }
     }
