@@ -65,7 +65,6 @@ namespace VBAEngine.Interop
 
             if (g_comStringMap != null && id > 1 && comName != null && comName.Length > 0 && objectType != null && objectType.Length > 0 && objectType[0] == '{')
             {
-                outs = null;
                 if (!g_comStringMap.TryGetValue(id, out outs))
                 {
                     g_comStringMap.Add(id, comName);
@@ -83,7 +82,6 @@ namespace VBAEngine.Interop
             if (g_comStringMap == null)
                 return null;
 
-            outstr = null;
             if (g_comStringMap.TryGetValue(id, out outstr))
                 return outstr;
 
@@ -164,9 +162,7 @@ namespace VBAEngine.Interop
 
         unsafe static private void EarlyInvokeInner(ref Variant result, Unsafe.ScopedEXCEPINFO* excepInfo, Unsafe.ScopedIDispatch* disp, Unsafe.ScopedVARIANTArray* comArgs, ushort disType, Variant instance, VBAObjectManager objMng, int memid, Variant[] paramValues, int[] paramNames, bool[] copyBack, bool ignoreReturn)
         {
-            Variant localResult = Variant.CreateEmpty();
-
-            result = localResult;
+            result = Variant.CreateEmpty();
 
             Module1.SetEXCEPINFO(excepInfo);
             *Module1.GetEXCEPINFOcode(excepInfo) = Module1.MakeArguments(comArgs, memid, paramNames, copyBack);
@@ -198,9 +194,7 @@ namespace VBAEngine.Interop
             bool isSetType;
             string defaultMemberName = null;
             Unsafe.IDispatch* ptDisp;
-            Variant localResult = Variant.CreateEmpty();
-
-            result = localResult;
+            result = Variant.CreateEmpty();
 
             Module1.SetEXCEPINFO(excepInfo);
             ptDisp = Module1.GetValuePointerFromScopedIDispatch(disp);
@@ -208,8 +202,7 @@ namespace VBAEngine.Interop
             if (RuntimeUtil.IsDefaultMember(memberName))
             {
                 // If defaultMemberName was not found.
-                defaultMemberName = null;
-                if (!Module1.GetDefaultMemberName(Module1.GetTypeInfoOfScopedIDispatch(disp), ref defaultMemberName, 0))
+                if (!Module1.GetDefaultMemberName(Module1.GetTypeInfoOfScopedIDispatch(disp), ref defaultMemberName, Module1.DISPID_VALUE))
                 {
                     throw VBARuntimeException.CreateException(438);
                 }

@@ -145,9 +145,7 @@ namespace VBAEngine.Interop
                 throw;
             }
 
-            IntPtr pUnk = new IntPtr((void*)dispatch);
-            Object comObj = Marshal.GetObjectForIUnknown(pUnk);
-            return new VBAComObject(comObj);
+            return new VBAComObject(Marshal.GetObjectForIUnknown((IntPtr)dispatch));
         }
         
         private unsafe VBAComObject(IDispatch* pDispatch)
@@ -432,7 +430,7 @@ namespace VBAEngine.Interop
                 {
                     builder.Append("Array/");
                 }
-                builder.Append(((VariantTypeCode)ComConverter.SafeArrayValueTypeToVariantTypeCode((ushort)(returnType & 0x0FFF))).ToString());
+                builder.Append(ComConverter.SafeArrayValueTypeToVariantTypeCode((ushort)(returnType & 0x0FFF)).ToString());
                 this.returnType = builder.ToString();
             }
 
@@ -492,15 +490,7 @@ namespace VBAEngine.Interop
             protected virtual void Dispose(
                 [MarshalAs(UnmanagedType.U1)]Boolean disposing)
             {
-                if (disposing)
-                {
-                    this.Clear();
-                }
-                else
-                {
-                    this.Clear();
-                }
-
+                this.Clear();
             }
             public void Dispose()
             {
@@ -605,15 +595,7 @@ namespace VBAEngine.Interop
             protected virtual void Dispose(
                 [MarshalAs(UnmanagedType.U1)]Boolean disposing)
             {
-                if (disposing)
-                {
-                    this.Clear();
-                }
-                else
-                {
-                    this.Clear();
-                }
-
+                this.Clear();
             }
             public void Dispose()
             {

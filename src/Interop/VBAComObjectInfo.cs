@@ -17,7 +17,6 @@ namespace VBAEngine.Interop
             RuntimeModuleBase targetRuntimeModuleBase = null;
             IVBAComObject targetIVBAComObject = null;
 
-            targetRuntimeModuleBase = null;
             try
             {
                 if (pRuntimeModuleBase.TryGetTarget(out targetRuntimeModuleBase))
@@ -31,7 +30,6 @@ namespace VBAEngine.Interop
             }
             try
             {
-                targetIVBAComObject = null;
                 if (pVBAComObject.TryGetTarget(out targetIVBAComObject))
                 {
                     pVBAComObject.SetTarget(null);
@@ -48,7 +46,6 @@ namespace VBAEngine.Interop
             RuntimeModuleBase mVBA = null;
             try
             {
-                mVBA = null;
                 if (pRuntimeModuleBase.TryGetTarget(out mVBA))
                     return mVBA;
             }
@@ -77,7 +74,6 @@ namespace VBAEngine.Interop
             {
                 try
                 {
-                    outRuntimeModuleBase = null;
                     if (pRuntimeModuleBase.TryGetTarget(out outRuntimeModuleBase))
                     {
                         pRuntimeModuleBase.SetTarget(null);
@@ -95,7 +91,6 @@ namespace VBAEngine.Interop
             IVBAComObject mVBA = null;
             try
             {
-                mVBA = null;
                 if (pVBAComObject.TryGetTarget(out mVBA))
                     return mVBA;
             }
@@ -124,7 +119,6 @@ namespace VBAEngine.Interop
             {
                 try
                 {
-                    outComObj = null;
                     if (pVBAComObject.TryGetTarget(out outComObj))
                     {
                         pVBAComObject.SetTarget(null);
