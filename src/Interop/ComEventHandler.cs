@@ -87,10 +87,10 @@ namespace VBAEngine.Interop
                 ((NativeObject*)this.pUserFormEventAdviser)->enabled = 0;
             }
             this.UnadviseInner();
-            Boolean flag = false;
+            Boolean adviserRegistered = false;
             if (null != this.userFormEventAdviserObj)
             {
-                flag = true;
+                adviserRegistered = true;
                 UserForm userForm = this.userForm;
                 if (null != userForm)
                 {
@@ -98,7 +98,7 @@ namespace VBAEngine.Interop
                 }
             }
             this.userForm = null;
-            if (flag)
+            if (adviserRegistered)
             {
                 IFormControl formControl = this.formControl;
                 if (null != formControl)
